@@ -178,11 +178,11 @@ namespace Peldevik.RfidProgrammer
                         }
                     }
                 }
-                catch (HttpRequestException ex) when (attempt < 1)
+                catch (HttpRequestException ex)
                 {
                     lastTransportError = ex;
                 }
-                catch (TaskCanceledException ex) when (attempt < 1)
+                catch (TaskCanceledException ex)
                 {
                     lastTransportError = ex;
                 }
