@@ -100,6 +100,15 @@ namespace Peldevik.RfidProgrammer.Tests
             Click("CONNECTER");
         }
 
+        /// <summary>
+        /// Sets the number to give and clicks PROGRAMMER ET VÉRIFIER.
+        /// </summary>
+        public void Program(int number)
+        {
+            Find<NumericUpDown>(n => true).Value = number;
+            Click("PROGRAMMER ET VÉRIFIER");
+        }
+
         public void Dispose()
         {
             _boxCloser.Dispose();

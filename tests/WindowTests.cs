@@ -136,8 +136,7 @@ namespace Peldevik.RfidProgrammer.Tests
                 using (var window = new Window())
                 {
                     window.ConnectReader();
-                    window.Find<NumericUpDown>(n => true).Value = 7;
-                    window.Click("PROGRAMMER ET VÉRIFIER");
+                    window.Program(7);
                     Assert.Equal("Puce programmée et vérifiée pour le numéro 7.", window.Status.Text);
                     Assert.Equal("Crédits disponibles : " + (credits - 1), window.Credits.Text);
                 }
@@ -167,8 +166,7 @@ namespace Peldevik.RfidProgrammer.Tests
                     foreach (var test in cases)
                     {
                         Field.Place(test.Tags);
-                        window.Find<NumericUpDown>(n => true).Value = test.Number;
-                        window.Click("PROGRAMMER ET VÉRIFIER");
+                        window.Program(test.Number);
                         Assert.Equal(test.Message, window.Status.Text);
                     }
                 }
@@ -188,8 +186,7 @@ namespace Peldevik.RfidProgrammer.Tests
                 using (var window = new Window())
                 {
                     window.ConnectReader();
-                    window.Find<NumericUpDown>(n => true).Value = 3;
-                    window.Click("PROGRAMMER ET VÉRIFIER");
+                    window.Program(3);
                     Assert.Equal("Échec de programmation. Erreur de puce 0x04.", window.Status.Text);
                 }
             });
@@ -206,13 +203,11 @@ namespace Peldevik.RfidProgrammer.Tests
                 {
                     window.ConnectReader();
                     // Another number asks before abandoning the pending issue; the closed box declines.
-                    window.Find<NumericUpDown>(n => true).Value = 4;
-                    window.Click("PROGRAMMER ET VÉRIFIER");
+                    window.Program(4);
                     Assert.StartsWith("Opération en attente: ", window.Boxes.Single());
                     Assert.Equal(pending.Epc, SecureSettings.Load().Pending.Epc);
 
-                    window.Find<NumericUpDown>(n => true).Value = 3;
-                    window.Click("PROGRAMMER ET VÉRIFIER");
+                    window.Program(3);
                     Assert.Equal("Puce programmée et vérifiée pour le numéro 3.", window.Status.Text);
                 }
             });
