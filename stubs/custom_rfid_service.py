@@ -115,8 +115,10 @@ class Handler(BaseHTTPRequestHandler):
 def main():
     port = int(sys.argv[1]) if len(sys.argv) > 1 else 8443
     if not os.path.exists(CERT):
+        # Mono's store files a certificate under the hash of its subject, so each one made gets a name of its own:
+        # a localhost certificate from another checkout would otherwise take its place.
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-keyout", KEY, "-out", CERT, "-subj", "/CN=localhost",
+                        "-keyout", KEY, "-out", CERT, "-subj", "/O=Custom RFID stand-in %s/CN=localhost" % uuid.uuid4().hex,
                         "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1"], check=True)
         subprocess.run(["cert-sync", "--user", CERT], check=True)
     server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
