@@ -231,8 +231,9 @@ namespace Peldevik.RfidProgrammer
                     pending = null; _settings.Pending = null; SecureSettings.Save(_settings);
                 }
                 // With a pending issue for the same number, its key and EPC are reused, so a retry
-                // skips IssueAsync and costs no credit.
-                if (pending == null) pending = new PendingIssue { Number = number, IdempotencyKey = Guid.NewGuid().ToString() };
+                // skips IssueAsync and costs no credit. A new key is saved before IssueAsync, so a
+                // retry after a lost answer resends it and the service does not debit again.
+                if (pending == null) { pending = new PendingIssue { Number = number, IdempotencyKey = Guid.NewGuid().ToString() }; _settings.Pending = pending; SecureSettings.Save(_settings); }
 
                 using (CustomRfidApi api = new CustomRfidApi(_settings.ServerUrl, _settings.Token))
                 {

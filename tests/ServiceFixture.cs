@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -73,6 +74,61 @@ namespace Peldevik.RfidProgrammer.Tests
             _service.Kill();
             Directory.Delete(_settings, true);
         }
+    }
+
+    /// <summary>
+    /// Passes each connection on to the service. While Lose is set, a connection closes at the service's
+    /// first answer, after the request has reached it, as when an answer is lost on the way.
+    /// </summary>
+    sealed class Relay : IDisposable
+    {
+        readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        public volatile bool Lose;
+
+        public Relay(string serviceUrl)
+        {
+            var service = new Uri(serviceUrl);
+            _listener.Start();
+            Url = "https://localhost:" + ((IPEndPoint)_listener.LocalEndpoint).Port + service.AbsolutePath;
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    TcpClient client = _listener.AcceptTcpClient(), server = new TcpClient("127.0.0.1", service.Port);
+                    Task.Run(() => Copy(client.GetStream(), server.GetStream(), false));
+                    Task.Run(() => Copy(server.GetStream(), client.GetStream(), true));
+                }
+            });
+        }
+
+        public string Url { get; }
+
+        /// <summary>
+        /// Copies TLS records whole; a record of type 23 (application data) from the service is its answer.
+        /// </summary>
+        void Copy(Stream from, Stream to, bool answers)
+        {
+            var header = new byte[5];
+            try
+            {
+                while (Read(from, header))
+                {
+                    var record = new byte[header[3] << 8 | header[4]];
+                    if (!Read(from, record) || answers && Lose && header[0] == 23) break;
+                    to.Write(header, 0, header.Length); to.Write(record, 0, record.Length);
+                }
+            }
+            catch (Exception) { }
+            from.Close(); to.Close();
+        }
+
+        static bool Read(Stream from, byte[] buffer)
+        {
+            for (int read = 0, n; read < buffer.Length; read += n) if ((n = from.Read(buffer, read, buffer.Length - read)) == 0) return false;
+            return true;
+        }
+
+        public void Dispose() { _listener.Stop(); }
     }
 
     [CollectionDefinition("service")]

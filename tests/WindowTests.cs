@@ -217,5 +217,30 @@ namespace Peldevik.RfidProgrammer.Tests
             Assert.Equal(issued, _service.Served(Issue));
             Assert.Null(SecureSettings.Load().Pending);
         }
+
+        [Fact]
+        public void LostIssueAnswerIsRetriedWithoutSecondDebit()
+        {
+            Field.Place("300833B2DDD9014000000000 " + Tid);
+            var credits = _service.Credits("demo-token");
+            using (var relay = new Relay(_service.Url))
+            {
+                SecureSettings.Save(new ClientSettings { ServerUrl = relay.Url, Token = "demo-token" });
+                Window.Run(() =>
+                {
+                    using (var window = new Window())
+                    {
+                        window.ConnectReader();
+                        relay.Lose = true;
+                        window.Program(5);
+                        Assert.StartsWith("Le serveur Custom RFID est momentanément indisponible.", window.Status.Text);
+                        relay.Lose = false;
+                        window.Program(5);
+                        Assert.Equal("Puce programmée et vérifiée pour le numéro 5.", window.Status.Text);
+                    }
+                });
+            }
+            Assert.Equal(credits - 1, _service.Credits("demo-token"));
+        }
     }
 }
